@@ -76,7 +76,7 @@ internal sealed class CostumeModels
 
 	private Shape ReadShape(BinaryReader reader, Shader shader, string name, bool compressed)
 	{
-		Mesh mesh = SuitModels.ReadMesh(reader, prefix + " " + name, mutable: true, compressed);
+		Mesh mesh = SuitModels.ReadMesh(reader, prefix + " " + name, usesAtlas: true, compressed);
 		// For example, "Sneaker-wings.png" standing and "Sneaker-wings-crouch.png" crouching.
 		string textureName = prefix + "-" + name + (compressed ? "-crouch" : "") + ".png";
 		Material material = SuitModels.Fabric(shader, textureName);
