@@ -42,9 +42,19 @@ for (string line; (line = Console.ReadLine()) != null;)
 		case "wear" or "remove":
 			Console.WriteLine($"Unknown or unworn cosmetic: {argument}");
 			continue;
-		case "crouch" or "stand":
-			foreach (PlayerAvatarVisuals player in players) player.currentPose = words[0] == "crouch" ? PlayerAvatarVisuals.Pose.Crouch : PlayerAvatarVisuals.Pose.Stand;
-			Each(c => (words[0] == "crouch" ? (Action)c.CosmeticSpringStandToCrouch : c.CosmeticSpringCrouchToStand)());
+		case "crouch":
+			Each(c =>
+			{
+				c.playerAvatarVisuals.currentPose = PlayerAvatarVisuals.Pose.Crouch;
+				c.CosmeticSpringStandToCrouch();
+			});
+			break;
+		case "stand":
+			Each(c =>
+			{
+				c.playerAvatarVisuals.currentPose = PlayerAvatarVisuals.Pose.Stand;
+				c.CosmeticSpringCrouchToStand();
+			});
 			break;
 		case "jump":
 			Each(c => c.CosmeticSpringJump());
@@ -89,12 +99,14 @@ void Each(Action<PlayerCosmetics> springEvent)
 
 void Show(PlayerAvatarVisuals player)
 {
-	Console.WriteLine(player.playerAvatar.name + ":");
+	// The seams' anchors: the collar edge follows BODY_TOP, the hem edge HIPS.
+	string Anchor(string type) => $"{type} at {player.playerCosmetics.cosmeticParents.Find(p => p.cosmeticType.ToString() == type).parent.position}";
+	Console.WriteLine($"{player.playerAvatar.name} ({Anchor("BODY_TOP")}, {Anchor("HIPS")}):");
 	foreach (KeyValuePair<string, GameObject> piece in worn[player])
 	{
 		IEnumerable<string> meshes = piece.Value.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh.name)
 			.Concat(piece.Value.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.sharedMesh.name));
-		Console.WriteLine($"  {piece.Key} on {piece.Value.transform.parent.name}: {string.Join(", ", meshes)}");
+		Console.WriteLine($"  {piece.Key} on {piece.Value.transform.parent.name} at {piece.Value.transform.parent.position}: {string.Join(", ", meshes)}");
 		foreach (Transform bone in piece.Value.GetComponentsInChildren<Transform>().Where(t => t.name is "Left Cloth Spring" or "Right Cloth Spring" or "Cloth overlap"))
 			Console.WriteLine($"    {bone.name}: local {bone.localPosition}, world {bone.position}");
 	}

@@ -143,8 +143,11 @@ public class CosmeticAsset : ScriptableObject
 
 	public GameObject prefab;
 
+	// Written by the plug-in through reflection.
+#pragma warning disable CS0169
 	[SerializeField]
 	private Sprite icon;
+#pragma warning restore CS0169
 }
 
 public static class CosmeticCustomCondition
