@@ -182,12 +182,6 @@ public class Component : Object
 
 	public T GetComponent<T>() => owner.GetComponent<T>();
 
-	public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-
-	public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
-
-	public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-
 	public T GetComponentInParent<T>()
 	{
 		for (Transform t = transform; t != null; t = t.parent)
@@ -209,7 +203,7 @@ public sealed class Transform : Component
 
 	public Quaternion localRotation = Quaternion.identity;
 
-	public Transform parent { get => parentTransform; set => SetParent(value); }
+	public Transform parent => parentTransform;
 
 	public Vector3 position
 	{
