@@ -58,7 +58,8 @@ public class RuleTests
 	{
 		float offset = 0f, speed = 100f;
 		BodiceMotion.Advance(ref offset, ref speed, 0.02f);
-		Assert.Equal((0.028f, 1.4f), (offset, speed), (a, b) => Mathf.Abs(a.Item1 - b.Item1) < 1e-5f && Mathf.Abs(a.Item2 - b.Item2) < 1e-5f);
+		Assert.Equal(0.028, offset, 5);
+		Assert.Equal(1.4, speed, 5);
 		offset = 0.06f;
 		speed = 2f;
 		BodiceMotion.Advance(ref offset, ref speed, 0.02f);
