@@ -87,7 +87,7 @@ internal sealed class CostumeModels
 		}
 		if (prefix == "Winter" && name == "hat")
 		{
-			material.SetTexture("_EmissionMap", SuitModels.LoadTexture("Winter-hat-emission.png", true));
+			material.SetTexture("_EmissionMap", SuitModels.LoadTexture("Winter-hat-emission.png", false));
 			material.SetColor("_EmissionColor", Color.white * 1.25f);
 			material.EnableKeyword("_EMISSION");
 		}
