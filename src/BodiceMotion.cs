@@ -55,7 +55,7 @@ internal sealed class BodiceMotion : MonoBehaviour
 	{
 		samples = 0;
 		remainder = 0f;
-		offset = (previousOffset = (speed = Vector2.zero));
+		offset = previousOffset = speed = Vector2.zero;
 		if (left != null)
 		{
 			left.localPosition = Vector3.zero;
@@ -74,10 +74,10 @@ internal sealed class BodiceMotion : MonoBehaviour
 	{
 		get
 		{
-			PlayerAvatar playerAvatar = SemiFunc.PlayerAvatarLocal();
-			if (avatar != null && playerAvatar != null)
+			PlayerAvatar localAvatar = SemiFunc.PlayerAvatarLocal();
+			if (avatar != null && localAvatar != null)
 			{
-				return avatar != playerAvatar;
+				return avatar != localAvatar;
 			}
 			return false;
 		}
@@ -96,13 +96,13 @@ internal sealed class BodiceMotion : MonoBehaviour
 		}
 		else
 		{
-			Tick(base.transform.TransformPoint(LeftPoint), base.transform.TransformPoint(RightPoint), Time.deltaTime, Time.fixedDeltaTime);
+			Tick(transform.TransformPoint(LeftPoint), transform.TransformPoint(RightPoint), Time.deltaTime, Time.fixedDeltaTime);
 		}
 	}
 
 	internal void RemoteImpulse(float leftKick, float rightKick)
 	{
-		if (IsRemote && base.isActiveAndEnabled)
+		if (IsRemote && isActiveAndEnabled)
 		{
 			speed += new Vector2(leftKick, rightKick);
 		}
@@ -114,29 +114,29 @@ internal sealed class BodiceMotion : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 vector = leftPoint - previousLeftPoint;
-		Vector3 vector2 = rightPoint - previousRightPoint;
+		Vector3 leftMove = leftPoint - previousLeftPoint;
+		Vector3 rightMove = rightPoint - previousRightPoint;
 		previousLeftPoint = leftPoint;
 		previousRightPoint = rightPoint;
 		// A first sample, a frame over 0.12 s, or a jump over 0.85 m (0.85² = 0.7225) resets the
 		// spring instead of kicking it, so hitches and teleports don't fling the cloth.
-		if (samples == 0 || seconds > 0.12f || Mathf.Max(vector.sqrMagnitude, vector2.sqrMagnitude) > 0.7225f)
+		if (samples == 0 || seconds > 0.12f || Mathf.Max(leftMove.sqrMagnitude, rightMove.sqrMagnitude) > 0.7225f)
 		{
 			ResetSpring();
 			samples = 1;
 			return;
 		}
-		Vector3 vector3 = vector / seconds;
-		Vector3 vector4 = vector2 / seconds;
+		Vector3 leftVelocity = leftMove / seconds;
+		Vector3 rightVelocity = rightMove / seconds;
 		// A kick needs two velocities, so kicks start only on the third sample after a reset.
 		if (samples == 2)
 		{
-			speed.x += MotionKick(base.transform.InverseTransformDirection(vector3 - previousLeftVelocity), -0.6f, seconds);
-			speed.y += MotionKick(base.transform.InverseTransformDirection(vector4 - previousRightVelocity), 0.6f, seconds);
+			speed.x += MotionKick(transform.InverseTransformDirection(leftVelocity - previousLeftVelocity), -0.6f, seconds);
+			speed.y += MotionKick(transform.InverseTransformDirection(rightVelocity - previousRightVelocity), 0.6f, seconds);
 		}
 		samples = 2;
-		previousLeftVelocity = vector3;
-		previousRightVelocity = vector4;
+		previousLeftVelocity = leftVelocity;
+		previousRightVelocity = rightVelocity;
 		Simulate(seconds, step);
 	}
 
@@ -161,14 +161,13 @@ internal sealed class BodiceMotion : MonoBehaviour
 	private void ResetSpring()
 	{
 		remainder = 0f;
-		offset = (previousOffset = (speed = Vector2.zero));
+		offset = previousOffset = speed = Vector2.zero;
 		Draw(Vector2.zero);
 	}
 
 	private void Draw(Vector2 pose)
 	{
-		// 0.91800004 is LobeScale × VisualMultiplier, 0.68 × 1.35.
-		pose *= 0.91800004f;
+		pose *= LobeScale * VisualMultiplier;
 		left.localPosition = Vector3.up * pose.x;
 		right.localPosition = Vector3.up * pose.y;
 	}
@@ -178,25 +177,25 @@ internal sealed class BodiceMotion : MonoBehaviour
 		float magnitude = change.magnitude;
 		// Changes at or below 11 × frame time are ignored as noise, and changes above 18 as
 		// glitches; side flips the sideways term between the two lobes.
-		float num = 11f * elapsed;
-		if (magnitude <= num || magnitude > 18f)
+		float noiseFloor = 11f * elapsed;
+		if (magnitude <= noiseFloor || magnitude > 18f)
 		{
 			return 0f;
 		}
-		return (0f - change.y - 0.6f * change.z + side * change.x) * (1f - num / magnitude) * 0.45f;
+		return (-change.y - 0.6f * change.z + side * change.x) * (1f - noiseFloor / magnitude) * 0.45f;
 	}
 
 	internal static void Advance(ref float displacement, ref float velocity, float step)
 	{
 		velocity = Mathf.Clamp(velocity, -2f, 2f);
 		// Damped spring with stiffness 250 and damping 15; speed is clamped to ±2 before the step
-		// and displacement to ±0.06 (MaximumOffset) after it.
+		// and displacement to ±MaximumOffset after it.
 		velocity -= (250f * displacement + 15f * velocity) * step;
-		displacement = Mathf.Clamp(displacement + velocity * step, -0.06f, 0.06f);
+		displacement = Mathf.Clamp(displacement + velocity * step, -MaximumOffset, MaximumOffset);
 		// Snaps to exactly zero below tiny thresholds so the spring comes fully to rest.
 		if (Mathf.Abs(displacement) < 0.00018f && Mathf.Abs(velocity) < 0.003f)
 		{
-			displacement = (velocity = 0f);
+			displacement = velocity = 0f;
 		}
 	}
 }
