@@ -23,11 +23,10 @@ internal sealed class FabricCoverage : MonoBehaviour
 
 	private void Start()
 	{
-		PlayerAvatarVisuals componentInParent = GetComponentInParent<PlayerAvatarVisuals>();
-		if (!(componentInParent == null) && !(componentInParent.animBotRoot == null))
+		PlayerAvatarVisuals visuals = GetComponentInParent<PlayerAvatarVisuals>();
+		if (visuals != null && visuals.animBotRoot != null)
 		{
-			Renderer[] componentsInChildren = componentInParent.animBotRoot.GetComponentsInChildren<Renderer>(includeInactive: true);
-			foreach (Renderer renderer in componentsInChildren)
+			foreach (Renderer renderer in visuals.animBotRoot.GetComponentsInChildren<Renderer>(includeInactive: true))
 			{
 				if (Covers(renderer.name))
 				{
@@ -49,15 +48,13 @@ internal sealed class FabricCoverage : MonoBehaviour
 
 	private bool Covers(string name)
 	{
-		SemiFunc.CosmeticType cosmeticType = slot;
-		bool flag = cosmeticType switch
+		return slot switch
 		{
-			SemiFunc.CosmeticType.BODY_TOP => name == "mesh_body_top_sphere" || name == "mesh_body_top_flat", 
-			SemiFunc.CosmeticType.HAT_BOTTOM => name == "mesh_head_bot_sphere" || name == "mesh_head_bot_flat", 
-			SemiFunc.CosmeticType.BODY_BOT => name == "mesh_body_bot", 
-			_ => false, 
+			SemiFunc.CosmeticType.BODY_TOP => name == "mesh_body_top_sphere" || name == "mesh_body_top_flat",
+			SemiFunc.CosmeticType.HAT_BOTTOM => name == "mesh_head_bot_sphere" || name == "mesh_head_bot_flat",
+			SemiFunc.CosmeticType.BODY_BOT => name == "mesh_body_bot",
+			_ => false,
 		};
-		return flag;
 	}
 
 	private void HidePanels()
@@ -66,7 +63,7 @@ internal sealed class FabricCoverage : MonoBehaviour
 		{
 			// Panels already hidden elsewhere are skipped and not recorded, so OnDisable shows
 			// only panels this component hid.
-			if (!(coveredPanel == null) && !coveredPanel.forceRenderingOff)
+			if (coveredPanel != null && !coveredPanel.forceRenderingOff)
 			{
 				coveredPanel.forceRenderingOff = true;
 				hiddenPanels.Add(coveredPanel);

@@ -47,12 +47,12 @@ internal sealed class OutfitPose : MonoBehaviour
 
 	private void LateUpdate()
 	{
-		if (!(avatar == null))
+		if (avatar != null)
 		{
 			PlayerAvatarVisuals.Pose currentPose = avatar.currentPose;
 			// Pose values 1 and 2 select the crouch mesh and material.
-			bool flag = (uint)(currentPose - 1) <= 1u;
-			Mesh mesh = (flag ? crouch : stand);
+			bool crouching = (uint)(currentPose - 1) <= 1u;
+			Mesh mesh = crouching ? crouch : stand;
 			// Assigns only on change, so a steady pose makes no mesh writes each frame.
 			if (filter != null && filter.sharedMesh != mesh)
 			{
@@ -64,7 +64,7 @@ internal sealed class OutfitPose : MonoBehaviour
 			}
 			if (meshRenderer != null)
 			{
-				Material material = (flag ? crouchMaterial : standMaterial);
+				Material material = crouching ? crouchMaterial : standMaterial;
 				if (meshRenderer.sharedMaterial != material)
 				{
 					meshRenderer.sharedMaterial = material;
