@@ -42,12 +42,12 @@ internal sealed class CostumeModels
 		for (int i = 0; i < count; i++)
 		{
 			string key = binaryReader.ReadString();
-			bool flag = binaryReader.ReadBoolean();
-			Shape value = ReadShape(binaryReader, shader, key, compressed: false);
+			bool hasCrouch = binaryReader.ReadBoolean();
+			Shape stand = ReadShape(binaryReader, shader, key, crouching: false);
 			// Without a crouch shape both slots hold the same mesh, so Add skips the pose
 			// switcher.
-			Shape value2 = (flag ? ReadShape(binaryReader, shader, key, compressed: true) : value);
-			pieces.Add(key, (value, value2));
+			Shape crouch = hasCrouch ? ReadShape(binaryReader, shader, key, crouching: true) : stand;
+			pieces.Add(key, (stand, crouch));
 		}
 		// Any trailing bytes are treated as a corrupt pack.
 		if (gzipStream.ReadByte() != -1)
@@ -61,24 +61,22 @@ internal sealed class CostumeModels
 	/// </summary>
 	internal void Add(Transform parent, string name)
 	{
-		(Shape, Shape) tuple = pieces[name];
-		Shape item = tuple.Item1;
-		Shape item2 = tuple.Item2;
+		(Shape stand, Shape crouch) = pieces[name];
 		GameObject gameObject = new GameObject(prefix + " " + name);
 		gameObject.transform.SetParent(parent, worldPositionStays: false);
-		gameObject.AddComponent<MeshFilter>().sharedMesh = item.Mesh;
-		gameObject.AddComponent<MeshRenderer>().sharedMaterial = item.Material;
-		if (item.Mesh != item2.Mesh)
+		gameObject.AddComponent<MeshFilter>().sharedMesh = stand.Mesh;
+		gameObject.AddComponent<MeshRenderer>().sharedMaterial = stand.Material;
+		if (stand.Mesh != crouch.Mesh)
 		{
-			gameObject.AddComponent<OutfitPose>().Configure(item.Mesh, item2.Mesh, item.Material, item2.Material);
+			gameObject.AddComponent<OutfitPose>().Configure(stand.Mesh, crouch.Mesh, stand.Material, crouch.Material);
 		}
 	}
 
-	private Shape ReadShape(BinaryReader reader, Shader shader, string name, bool compressed)
+	private Shape ReadShape(BinaryReader reader, Shader shader, string name, bool crouching)
 	{
-		Mesh mesh = SuitModels.ReadMesh(reader, prefix + " " + name, usesAtlas: true, compressed);
+		Mesh mesh = SuitModels.ReadMesh(reader, prefix + " " + name, usesAtlas: true, crouching);
 		// For example, "Sneaker-wings.png" standing and "Sneaker-wings-crouch.png" crouching.
-		string textureName = prefix + "-" + name + (compressed ? "-crouch" : "") + ".png";
+		string textureName = prefix + "-" + name + (crouching ? "-crouch" : "") + ".png";
 		Material material = SuitModels.Fabric(shader, textureName);
 		if (prefix == "Winter" && (name == "sweater" || name == "abdomen" || name.StartsWith("sleeve-", StringComparison.Ordinal)))
 		{

@@ -7,7 +7,7 @@ namespace BoobeesSuits;
 
 internal sealed class SuitModels
 {
-    private readonly Dictionary<string, (Mesh Stand, Mesh Crouch)> meshes = 
+    private readonly Dictionary<string, (Mesh Stand, Mesh Crouch)> meshes =
         new(System.StringComparer.Ordinal);
     private readonly Material patterned, sleeve, sock;
 
@@ -46,20 +46,20 @@ internal sealed class SuitModels
         var item = meshes[name];
         GameObject piece = new(name);
         piece.transform.SetParent(parent, false);
-        piece.AddComponent<OutfitPose>().Configure(item.Item1, item.Item2);
+        piece.AddComponent<OutfitPose>().Configure(item.Stand, item.Crouch);
         // Bodice and seam pieces get a skinned renderer instead of the static filter and renderer
         // pair.
         if (name == "Bodice")
         {
-            AddSpringBodice(piece, item.Item1, item.Item2);
+            AddSpringBodice(piece, item.Stand, item.Crouch);
             return;
         }
         if (name is "Hood Lower" or "Hem")
         {
-            AddSeam(piece, item.Item1, item.Item2, name == "Hood Lower");
+            AddSeam(piece, item.Stand, item.Crouch, name == "Hood Lower");
             return;
         }
-        piece.AddComponent<MeshFilter>().sharedMesh = item.Item1;
+        piece.AddComponent<MeshFilter>().sharedMesh = item.Stand;
         piece.AddComponent<MeshRenderer>().sharedMaterial = name.EndsWith("Sleeve", System.StringComparison.Ordinal) ? sleeve :
             name.EndsWith("Sock", System.StringComparison.Ordinal) ? sock : patterned;
     }
@@ -106,7 +106,7 @@ internal sealed class SuitModels
         piece.AddComponent<ClothSeam>().Configure(cloth, lowerHood);
     }
 
-    internal static Mesh ReadMesh(BinaryReader reader, string name, bool usesAtlas, bool compressed)
+    internal static Mesh ReadMesh(BinaryReader reader, string name, bool usesAtlas, bool crouching)
     {
         int vertexCount = reader.ReadInt32();
         int indexCount = reader.ReadInt32();
@@ -128,19 +128,19 @@ internal sealed class SuitModels
             triangles[i] = reader.ReadUInt16();
             if (triangles[i] >= vertexCount) throw new InvalidDataException("Invalid triangle index in " + name + ".");
         }
-        Mesh mesh = new() { name = name + (compressed ? " · Crouch" : " · Stand"), vertices = vertices, normals = normals, uv = uvs };
+        Mesh mesh = new() { name = name + (crouching ? " · Crouch" : " · Stand"), vertices = vertices, normals = normals, uv = uvs };
         mesh.SetTriangles(triangles, 0);
         // Tangents need the triangles, normals and UVs to be set first.
         if (usesAtlas) mesh.RecalculateTangents();
         if (name == "Bodice") BindCloth(mesh, vertices);
-        if (name is "Hood Lower" or "Hem") BindSeam(mesh, vertices, name == "Hood Lower", compressed);
+        if (name is "Hood Lower" or "Hem") BindSeam(mesh, vertices, name == "Hood Lower", crouching);
         // Bone weights must be bound before this call, because uploading with true drops the CPU
         // copy and leaves the mesh unreadable.
         mesh.UploadMeshData(true);
         return mesh;
     }
 
-    private static void BindSeam(Mesh mesh, Vector3[] positions, bool collar, bool compressed)
+    private static void BindSeam(Mesh mesh, Vector3[] positions, bool collar, bool crouching)
     {
         BoneWeight[] weights = new BoneWeight[positions.Length];
         for (int i = 0; i < weights.Length; i++)
@@ -149,7 +149,7 @@ internal sealed class SuitModels
             // Ramp clamps, so the collar is fully cloth below -0.197 and rigid above -0.056. At
             // -0.1265 it is half cloth and half rigid. The hem's crouch mesh stays rigid.
             float cloth = collar ? 1f - Ramp(-0.197f, -0.056f, height) :
-                compressed ? 0f : 1f - Ramp(-0.29f, -0.105f, height);
+                crouching ? 0f : 1f - Ramp(-0.29f, -0.105f, height);
             // The larger weight always goes in the first slot.
             weights[i] = cloth > 0.5f
                 ? new BoneWeight { boneIndex0 = 1, weight0 = cloth, boneIndex1 = 0, weight1 = 1f - cloth }
