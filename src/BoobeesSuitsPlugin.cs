@@ -31,7 +31,7 @@ public sealed class BoobeesSuitsPlugin : BaseUnityPlugin
 		// Templates sit under an inactive root that survives scene loads, so their components
 		// don't run until the template is instantiated.
 		GameObject inventory = new GameObject("Boobees Suits Templates");
-		inventory.SetActive(value: false);
+		inventory.SetActive(false);
 		UnityEngine.Object.DontDestroyOnLoad(inventory);
 		SuitModels models = new SuitModels(shader);
 		patches = new Harmony("BooBees.BoobeesSuits");
@@ -91,15 +91,15 @@ public sealed class BoobeesSuitsPlugin : BaseUnityPlugin
 		AddSneakerPiece("Left Sneaker", "shoe-left", SemiFunc.CosmeticType.LEFT_LEG);
 		AddSneakerPiece("Right Sneaker", "shoe-right", SemiFunc.CosmeticType.RIGHT_LEG);
 		CostumeModels winter = new CostumeModels(shader, "Winter", 9);
-		AddWinterPiece("Hat and Lights", "hat", SemiFunc.CosmeticType.HEAD, mountOnUpperBody: false, coversPanel: true);
+		AddWinterPiece("Hat and Lights", "hat", SemiFunc.CosmeticType.HEAD);
 		AddWinterPiece("Scarf", "scarf", SemiFunc.CosmeticType.HAT_BOTTOM, mountOnUpperBody: true, coversPanel: false);
 		AddWinterPiece("Sweater", "sweater", SemiFunc.CosmeticType.BODY_TOP);
-		AddWinterPiece("Left Sleeve", "sleeve-left", SemiFunc.CosmeticType.LEFT_ARM, mountOnUpperBody: false, coversPanel: true);
-		AddWinterPiece("Right Sleeve", "sleeve-right", SemiFunc.CosmeticType.RIGHT_ARM, mountOnUpperBody: false, coversPanel: true);
-		AddWinterPiece("Abdomen", "abdomen", SemiFunc.CosmeticType.BODY_BOT, mountOnUpperBody: false, coversPanel: true);
-		AddWinterPiece("Wings", "wings", SemiFunc.CosmeticType.MAIN, mountOnUpperBody: true, coversPanel: true);
-		AddWinterPiece("Left Boot", "boot-left", SemiFunc.CosmeticType.LEFT_LEG, mountOnUpperBody: false, coversPanel: true);
-		AddWinterPiece("Right Boot", "boot-right", SemiFunc.CosmeticType.RIGHT_LEG, mountOnUpperBody: false, coversPanel: true);
+		AddWinterPiece("Left Sleeve", "sleeve-left", SemiFunc.CosmeticType.LEFT_ARM);
+		AddWinterPiece("Right Sleeve", "sleeve-right", SemiFunc.CosmeticType.RIGHT_ARM);
+		AddWinterPiece("Abdomen", "abdomen", SemiFunc.CosmeticType.BODY_BOT);
+		AddWinterPiece("Wings", "wings", SemiFunc.CosmeticType.MAIN, mountOnUpperBody: true);
+		AddWinterPiece("Left Boot", "boot-left", SemiFunc.CosmeticType.LEFT_LEG);
+		AddWinterPiece("Right Boot", "boot-right", SemiFunc.CosmeticType.RIGHT_LEG);
 		// Icons are "Sneaker-" plus the model key, e.g. BoobeesSuits.Sneaker-sleeve-left.png.
 		void AddSneakerPiece(string piece, string key, SemiFunc.CosmeticType slot, bool mountOnUpperBody = false)
 		{
@@ -126,7 +126,7 @@ public sealed class BoobeesSuitsPlugin : BaseUnityPlugin
 			yield break;
 		}
 		System.Reflection.FieldInfo unlocksField = typeof(MetaManager).GetField("cosmeticUnlocks", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-		if (!(unlocksField?.FieldType == typeof(List<int>)))
+		if (unlocksField?.FieldType != typeof(List<int>))
 		{
 			Logger.LogWarning("Could not find the cosmetic unlock list. The outfit is available through normal rewards.");
 			yield break;
@@ -174,45 +174,45 @@ public sealed class BoobeesSuitsPlugin : BaseUnityPlugin
 	private void AddPiece(string piece, SemiFunc.CosmeticType slot, Transform inventory, Action<Transform> build, System.Reflection.FieldInfo iconField, string iconKey = null, bool mountOnUpperBody = false, string setName = "Boo-Bee", bool coversPanel = true)
 	{
 		string name = setName + " " + piece;
-		string str = "BoobeesSuits_" + name;
-		GameObject gameObject = new GameObject(str);
-		gameObject.transform.SetParent(inventory, worldPositionStays: false);
-		Cosmetic cosmetic = gameObject.AddComponent<Cosmetic>();
+		string internalName = "BoobeesSuits_" + name;
+		GameObject template = new GameObject(internalName);
+		template.transform.SetParent(inventory, worldPositionStays: false);
+		Cosmetic cosmetic = template.AddComponent<Cosmetic>();
 		cosmetic.type = slot;
 		cosmetic.meshParents = new List<Transform>();
 		// Unless upper-mounted, bottom-body and lower-hat pieces get a second, initially inactive
 		// "Flat Geometry" copy; all others get one geometry.
-		int num = ((mountOnUpperBody || (slot != SemiFunc.CosmeticType.BODY_BOT && slot != SemiFunc.CosmeticType.HAT_BOTTOM)) ? 1 : 2);
-		for (int i = 0; i < num; i++)
+		int geometryCount = (mountOnUpperBody || (slot != SemiFunc.CosmeticType.BODY_BOT && slot != SemiFunc.CosmeticType.HAT_BOTTOM)) ? 1 : 2;
+		for (int i = 0; i < geometryCount; i++)
 		{
-			Transform transform = new GameObject((i == 0) ? "Geometry" : "Flat Geometry").transform;
-			transform.SetParent(gameObject.transform, worldPositionStays: false);
-			build(transform);
-			transform.gameObject.SetActive(i == 0);
+			Transform geometry = new GameObject((i == 0) ? "Geometry" : "Flat Geometry").transform;
+			geometry.SetParent(template.transform, worldPositionStays: false);
+			build(geometry);
+			geometry.gameObject.SetActive(i == 0);
 			// Upper-mounted pieces stay out of meshParents and get UpperBodyMount instead.
 			if (!mountOnUpperBody)
 			{
-				cosmetic.meshParents.Add(transform);
+				cosmetic.meshParents.Add(geometry);
 			}
 		}
 		if (mountOnUpperBody)
 		{
-			gameObject.AddComponent<UpperBodyMount>();
+			template.AddComponent<UpperBodyMount>();
 		}
 		if (coversPanel && (slot == SemiFunc.CosmeticType.BODY_BOT || slot == SemiFunc.CosmeticType.BODY_TOP || slot == SemiFunc.CosmeticType.HAT_BOTTOM))
 		{
-			gameObject.AddComponent<FabricCoverage>().Configure(slot);
+			template.AddComponent<FabricCoverage>().Configure(slot);
 		}
 		// Head pieces get a crown target 0.55 up and 0.25 forward of the piece origin.
 		if (slot == SemiFunc.CosmeticType.HEAD)
 		{
-			Transform transform2 = new GameObject("Crown Anchor").transform;
-			transform2.SetParent(gameObject.transform, worldPositionStays: false);
-			transform2.localPosition = new Vector3(0f, 0.55f, 0.25f);
-			gameObject.AddComponent<CosmeticPlayerCrown>().targetMain = transform2;
+			Transform crownAnchor = new GameObject("Crown Anchor").transform;
+			crownAnchor.SetParent(template.transform, worldPositionStays: false);
+			crownAnchor.localPosition = new Vector3(0f, 0.55f, 0.25f);
+			template.AddComponent<CosmeticPlayerCrown>().targetMain = crownAnchor;
 		}
 		CosmeticAsset cosmeticAsset = ScriptableObject.CreateInstance<CosmeticAsset>();
-		cosmeticAsset.name = str;
+		cosmeticAsset.name = internalName;
 		cosmeticAsset.assetName = name;
 		cosmeticAsset.type = slot;
 		cosmeticAsset.status = CosmeticAsset.Status.Damaged;
@@ -220,10 +220,10 @@ public sealed class BoobeesSuitsPlugin : BaseUnityPlugin
 		cosmeticAsset.customTypeList = new List<CosmeticCustomCondition.Type>();
 		cosmeticAsset.tintable = false;
 		iconField.SetValue(cosmeticAsset, LoadIcon(iconKey ?? piece, name));
-		cosmeticAsset.prefab = NetworkPrefabs.RegisterNetworkPrefab("Cosmetics/" + str, gameObject);
+		cosmeticAsset.prefab = NetworkPrefabs.RegisterNetworkPrefab("Cosmetics/" + internalName, template);
 		if (cosmeticAsset.prefab == null || Cosmetics.RegisterCosmetic(cosmeticAsset) == null)
 		{
-			UnityEngine.Object.Destroy(gameObject);
+			UnityEngine.Object.Destroy(template);
 			UnityEngine.Object.Destroy(cosmeticAsset);
 			Logger.LogError("Failed to register " + name + ".");
 		}
